@@ -60,14 +60,13 @@ public static class Program
     private static void Execute(BaseUnityPlugin plugin, string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length > 0)
+        if (words.Length == 0)
         {
-            Console.WriteLine("> " + line);
+            return;
         }
-        switch (words.FirstOrDefault())
+        Console.WriteLine("> " + line);
+        switch (words[0])
         {
-            case null:
-                return;
             case "screen":
                 Screen.width = int.Parse(words[1]);
                 Screen.height = int.Parse(words[2]);
