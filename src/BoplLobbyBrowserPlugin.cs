@@ -436,13 +436,13 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
     /// </summary>
     private static LobbyEntry CreateLobbyEntry(Lobby lobby)
     {
-        string ownVersion = lobby.GetData("version");
+        string lobbyVersion = lobby.GetData("version");
         return new LobbyEntry(
             lobby,
             lobby.Id.ToString(),
             lobby.MemberCount,
             lobby.MaxMembers,
-            string.Equals(ownVersion, Constants.version, StringComparison.Ordinal));
+            string.Equals(lobbyVersion, Constants.version, StringComparison.Ordinal));
     }
 
     private void OnGUI()
@@ -599,10 +599,10 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
             return;
         }
 
-        string ownVersion = lobby.GetData("version");
+        string lobbyVersion = lobby.GetData("version");
         // The version is read from the lobby again at click time, since its data may have changed
         // since the search.
-        if (!entry.Compatible || !string.Equals(ownVersion, Constants.version, StringComparison.Ordinal))
+        if (!entry.Compatible || !string.Equals(lobbyVersion, Constants.version, StringComparison.Ordinal))
         {
             _status = "This lobby is running a different game version and cannot be joined.";
             return;
