@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Configuration;
 using Steamworks;
@@ -63,7 +64,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
     private string _status = "Press P to search regional and global public lobbies.";
     private string _regionalStatus = "Not searched.";
     private string _globalStatus = "Not searched.";
-    private string[] _currentLobbyRoster = System.Array.Empty<string>();
+    private string[] _currentLobbyRoster = Array.Empty<string>();
     private string _currentLobbyIdText = string.Empty;
     private bool _regionalExpanded = true;
     private bool _globalExpanded = true;
@@ -269,7 +270,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
         }
     }
 
-    private static async System.Threading.Tasks.Task<Lobby[]> RequestLobbies(bool regional)
+    private static async Task<Lobby[]> RequestLobbies(bool regional)
     {
         // Each query returns at most MaxLobbyResults (20) lobbies, so the regional list holds at
         // most 20 and the global list at most 20 minus any overlap.
@@ -380,7 +381,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
             SteamManager manager = SteamManager.instance;
             if (manager == null)
             {
-                _currentLobbyRoster = System.Array.Empty<string>();
+                _currentLobbyRoster = Array.Empty<string>();
                 _currentLobbyIdText = string.Empty;
                 return;
             }
@@ -388,7 +389,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
             Lobby currentLobby = manager.currentLobby;
             if ((ulong)currentLobby.Id == 0UL)
             {
-                _currentLobbyRoster = System.Array.Empty<string>();
+                _currentLobbyRoster = Array.Empty<string>();
                 _currentLobbyIdText = string.Empty;
                 return;
             }
