@@ -315,12 +315,12 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
         HashSet<ulong> regionalIds = new HashSet<ulong>();
         for (int i = 0; i < _regionalLobbies.Count; i++)
         {
-            regionalIds.Add((ulong)_regionalLobbies[i].Lobby.Id);
+            regionalIds.Add(_regionalLobbies[i].Lobby.Id);
         }
 
         for (int i = 0; i < results.Length; i++)
         {
-            ulong id = (ulong)results[i].Id;
+            ulong id = results[i].Id;
             if (!regionalIds.Contains(id) && id != _currentLobbyId)
             {
                 _globalLobbies.Add(CreateLobbyEntry(results[i]));
@@ -404,7 +404,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
                     {
                         // Ping is multiplied by 1000 and rounded, so a Ping of 0.0424 shows as "42
                         // ms".
-                        pingByPlayerId[(ulong)connection.id] = Mathf.RoundToInt(connection.Ping * 1000f) + " ms";
+                        pingByPlayerId[connection.id] = Mathf.RoundToInt(connection.Ping * 1000f) + " ms";
                     }
                 }
             }
@@ -417,7 +417,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
                 string ping;
                 // Members with no matching connection, such as the local player, show "Ping
                 // unavailable".
-                if (!pingByPlayerId.TryGetValue((ulong)member.Id, out ping))
+                if (!pingByPlayerId.TryGetValue(member.Id, out ping))
                 {
                     ping = "Ping unavailable";
                 }
@@ -639,7 +639,7 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
             // matched in ObserveCurrentLobby.
             _isJoining = true;
             _joinStartedAt = Time.realtimeSinceStartup;
-            _pendingJoinLobbyId = (ulong)lobby.Id;
+            _pendingJoinLobbyId = lobby.Id;
             _status = "Asking the game's normal lobby flow to join lobby " + entry.IdText + "...";
             joinLobbyMethod.Invoke(manager, new object[] { lobby });
             Logger.LogInfo("[LobbyBrowser] requested join via SteamManager.JoinLobby for lobby " + lobby.Id + ".");
