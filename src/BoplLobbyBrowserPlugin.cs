@@ -183,8 +183,6 @@ public sealed class BoplLobbyBrowserPlugin : BaseUnityPlugin
 
         switch (keyCode)
         {
-            case KeyCode.P:
-                return Key.P;
             case KeyCode.Escape:
                 return Key.Escape;
             case KeyCode.F1:
